@@ -83,7 +83,7 @@ namespace BRIVIREX {
             req.ReadWriteTimeout = TimeoutMs;
             req.Accept = "application/json";
             req.UserAgent = "BRIVIREX-Windows/1.1.0";
-            req.Headers["X-Api-Key"] = AppKeyConst;
+            req.Headers["X-Api-Key"] = AppConst.AppKey;
             req.Headers["X-Timestamp"] = ts;
             req.Headers["X-Nonce"] = nonce;
             // The signature header is added only when a secret has been set.

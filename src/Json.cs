@@ -65,6 +65,7 @@ namespace BRIVIREX {
             SkipWs(s, ref i);
             if (i < s.Length && s[i] == ']') { i++; return list; }
             while (i < s.Length) {
+                SkipWs(s, ref i);
                 list.Add(ParseValue(s, ref i));
                 SkipWs(s, ref i);
                 if (i < s.Length && s[i] == ',') { i++; continue; }
