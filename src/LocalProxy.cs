@@ -36,7 +36,6 @@ namespace BRIVIREX {
             listener = null;
             lock (open) {
                 foreach (var s in open.ToArray()) Close(s);
-                open.Clear();
             }
         }
 

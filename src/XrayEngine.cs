@@ -13,7 +13,7 @@ namespace BRIVIREX {
         private static Process process;
 
         private static string ExePath {
-            get { return Path.Combine(Program.AppDir ?? "", "xray.exe"); }
+            get { return Path.Combine(Program.AppDir, "xray.exe"); }
         }
 
         public static bool Available {
