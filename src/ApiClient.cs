@@ -101,7 +101,7 @@ namespace BRIVIREX {
                 byte[] data = Encoding.UTF8.GetBytes(body == null ? "" : body);
                 req.ContentType = "application/json; charset=utf-8";
                 req.ContentLength = data.Length;
-                using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+                try { using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length); } catch (WebException ex) { throw new ApiException(-1, "网络异常：" + ex.Message); }
             }
 
             string text;

@@ -74,6 +74,8 @@ namespace BRIVIREX.Tests {
             var noToken = Assert.Throws<ApiException>(() => api.Nodes());
             Assert.Equal(401, noToken.Code);
             Assert.Equal("未登录或登录已失效", noToken.Message);
+            var unreachable = Assert.Throws<ApiException>(() => new ApiClient("http://127.0.0.1:11090/").Login("demo", "demo123", "device"));
+            Assert.Equal(-1, unreachable.Code);
         }
 
         [Fact]
