@@ -82,7 +82,7 @@ namespace BRIVIREX {
             req.Timeout = TimeoutMs;
             req.ReadWriteTimeout = TimeoutMs;
             req.Accept = "application/json";
-            req.UserAgent = "BRIVIREX-Windows/1.1.0";
+            req.UserAgent = "BRIVIREX-Windows/" + AppConst.VersionName;
             req.Headers["X-Api-Key"] = AppConst.AppKey;
             req.Headers["X-Timestamp"] = ts;
             req.Headers["X-Nonce"] = nonce;
@@ -168,7 +168,7 @@ namespace BRIVIREX {
             f["device_name"] = Environment.MachineName;
             f["model"] = "Windows PC";
             f["android_ver"] = Environment.OSVersion.VersionString;
-            f["app_ver"] = "1.1.0";
+            f["app_ver"] = AppConst.VersionName;
             return PostForm("auth/login", f, false);
         }
 
@@ -198,7 +198,7 @@ namespace BRIVIREX {
 
         public void Heartbeat(long upDelta, long downDelta) {
             var f = new Dictionary<string, string>();
-            f["app_ver"] = "1.1.0";
+            f["app_ver"] = AppConst.VersionName;
             f["up_bytes"] = upDelta.ToString();
             f["down_bytes"] = downDelta.ToString();
             PostForm("device/heartbeat", f, true);
