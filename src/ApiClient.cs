@@ -95,17 +95,16 @@ namespace BRIVIREX {
                 req.Headers["Authorization"] = "Bearer " + Token;
             }
 
-            if (method == "POST") {
-                // ContentLength must be the UTF-8 byte count, not the character count. One CJK
-                // character takes 3 bytes.
-                byte[] data = Encoding.UTF8.GetBytes(body == null ? "" : body);
-                req.ContentType = "application/json; charset=utf-8";
-                req.ContentLength = data.Length;
-                try { using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length); } catch (WebException ex) { throw new ApiException(-1, "网络异常：" + ex.Message); }
-            }
-
             string text;
             try {
+                if (method == "POST") {
+                    // ContentLength must be the UTF-8 byte count, not the character count. One CJK
+                    // character takes 3 bytes.
+                    byte[] data = Encoding.UTF8.GetBytes(body == null ? "" : body);
+                    req.ContentType = "application/json; charset=utf-8";
+                    req.ContentLength = data.Length;
+                    using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+                }
                 using (var resp = req.GetResponse()) {
                     text = ReadAll(resp);
                 }
